@@ -8,17 +8,17 @@ namespace LokalKIExplorer.AnalysisPipeline;
 public static class AtomicClaimExtractor
 {
     /// <summary>
-    /// A split happens after sentence-ending punctuation followed by whitespace, or at any run of
-    /// newlines, so abbreviations such as "Dr. Name" also split there.
+    /// A split happens after sentence-ending punctuation followed by whitespace, except after the
+    /// titles "Dr." and "Prof.", or at any run of newlines.
     /// </summary>
-    private static readonly Regex SentenceSplit = new(@"(?<=[.!?])\s+|\n+", RegexOptions.Compiled);
+    private static readonly Regex SentenceSplit = new(@"(?<=[.!?])(?<!\b(?:Dr|Prof)\.)\s+|\n+", RegexOptions.Compiled);
 
     /// <summary>
     /// The first branch accepts thousands groups separated by dot or space, for example "1.234,56
     /// EUR" or "12 000 €"; the second branch catches plain "1234.56 EUR".
     /// </summary>
     private static readonly Regex AmountRegex = new(
-        @"\b\d{1,3}(?:[.\s]\d{3})*(?:[,.]\d{2})?\s*(?:EUR|USD|€|\$)\b|\b\d+[,.]\d{2}\s*(?:EUR|USD|€)\b",
+        @"\b\d{1,3}(?:[.\s]\d{3})*(?:[,.]\d{2})?\s*(?:EUR|USD|€|\$)(?!\w)|\b\d+[,.]\d{2}\s*(?:EUR|USD|€)(?!\w)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     private static readonly Regex NumberRegex = new(
@@ -260,7 +260,7 @@ public static class AtomicClaimExtractor
         // The score is the share of needles found, for example 3 of 4 gives 0.75, plus 0.05 for
         // table units.
         var score = (double)hit / needles.Count;
-        if (unit.Kind is SourceUnitKind.Table or SourceUnitKind.TableHeader)
+        if (unit.Kind is SourceUnitKind.TableRow or SourceUnitKind.TableCell)
             score += 0.05;
         // Low-confidence OCR text and OCR text without any confidence value both halve the score.
         if (unit.IsOcr && unit.OcrConfidence > 0 && unit.OcrConfidence < 0.75)
@@ -297,7 +297,7 @@ public static class AtomicClaimExtractor
         var score = 0.0;
         // Fallback scoring: 0.4 for a unit of the same value kind plus 0.25 for each shared
         // non-stopword, so two shared words alone already outweigh the type bonus.
-        if (claim.ClaimType == AtomicClaimType.Amount && Regex.IsMatch(unit.Text, @"\b(?:EUR|USD|€|\$)\b", RegexOptions.IgnoreCase))
+        if (claim.ClaimType == AtomicClaimType.Amount && Regex.IsMatch(unit.Text, @"\b(?:EUR|USD)\b|[€$]", RegexOptions.IgnoreCase))
             score += 0.4;
         if (claim.ClaimType == AtomicClaimType.Date && Regex.IsMatch(unit.Text, @"\b\d{1,2}[./-]\d{1,2}[./-]\d{2,4}\b|\b\d{4}-\d{2}-\d{2}\b"))
             score += 0.4;

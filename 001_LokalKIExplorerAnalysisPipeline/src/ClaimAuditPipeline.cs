@@ -22,7 +22,7 @@ public static class ClaimAuditPipeline
 
     // With audit disabled, or with no response or no document, the result passes the response
     // through untouched. The cancelled flag only mirrors the caller's token.
-    if (options.Variant == HierarchyVariant.V0NoAudit || string.IsNullOrWhiteSpace(finalizedResponse)
+    if (options.Variant == HierarchyVariant.H0 || string.IsNullOrWhiteSpace(finalizedResponse)
         || string.IsNullOrWhiteSpace(documentText))
     {
       sw.Stop();
@@ -52,9 +52,9 @@ public static class ClaimAuditPipeline
     try
     {
       DocumentMap map;
-      // Variants below V2 build bare source units with no section summaries. The diagnostics
+      // Variants below H2 build bare source units with no section summaries. The diagnostics
       // record that only units were used.
-      if (options.Variant >= HierarchyVariant.V2DocumentMap)
+      if (options.Variant >= HierarchyVariant.H2)
       {
         map = DocumentMapBuilder.Build(documentText, options.OcrDocument, cancel);
         diagnostics.AddRange(map.Diagnostics);
@@ -97,10 +97,10 @@ public static class ClaimAuditPipeline
 
         var deterministic = DeterministicClaimAuditor.Audit(claim, evidence, cancel);
 
-        // The semantic checker is consulted only from V3 on, only for General claims the
+        // The semantic checker is consulted only from H3 on, only for General claims the
         // deterministic auditor could not decide, and a null result keeps the deterministic
         // verdict.
-        if (options.Variant >= HierarchyVariant.V3ClaimAudit
+        if (options.Variant >= HierarchyVariant.H3
             && deterministic.Verdict == EvidenceVerdict.NotEnoughEvidence
             && options.SemanticChecker != null
             && claim.ClaimType == AtomicClaimType.General)
@@ -162,7 +162,7 @@ public static class ClaimAuditPipeline
       string finalized = finalizedResponse;
       bool attempted = false;
 
-      if (options.Variant >= HierarchyVariant.V4BoundedRepair)
+      if (options.Variant >= HierarchyVariant.H4)
       {
         attempted = true;
         finalized = RepairOnce(finalizedResponse, claims, decisions,
@@ -230,12 +230,12 @@ public static class ClaimAuditPipeline
     if (IsCleanNoAnswer(response))
       return response;
 
-    // Only claims of the critical types (numbers, dates, money, identifiers, code, percentages)
+    // Only claims of the critical types (numbers, dates, amounts, identifiers, measures)
     // count when they merely lack evidence. Contradicted claims count for every type.
     var unsupported = decisions
       .Where(d => d.Verdict is EvidenceVerdict.NotEnoughEvidence or EvidenceVerdict.Contradicted)
       .Join(claims, d => d.ClaimId, c => c.Id, (d, c) => (d, c))
-      .Where(x => x.c.ClaimType is AtomicClaimType.Numeric or AtomicClaimType.Date or AtomicClaimType.Money or AtomicClaimType.Identifier or AtomicClaimType.Code or AtomicClaimType.Percentage
+      .Where(x => x.c.ClaimType is AtomicClaimType.Number or AtomicClaimType.Date or AtomicClaimType.Amount or AtomicClaimType.Identifier or AtomicClaimType.Measure
                   || x.d.Verdict == EvidenceVerdict.Contradicted)
       .ToList();
 

@@ -176,9 +176,8 @@ public static class ComplexityScorer
     {
         var n = 0;
         n += Regex.Matches(q, @"\b[\w\-]+\.(pdf|docx?|xlsx?|txt)\b", RegexOptions.IgnoreCase).Count;
-        // Case-insensitive, so the capital-letter class also accepts lower-case names and any
-        // following word matches.
-        n += Regex.Matches(q, @"\b(projekt|dokument|datei|akte)\s+[A-ZÄÖÜ][\w\-]+", RegexOptions.IgnoreCase).Count;
+        // Only the keyword ignores case; the name after it must start with a capital letter.
+        n += Regex.Matches(q, @"\b(?i:projekt|dokument|datei|akte)\s+[A-ZÄÖÜ][\w\-]+").Count;
         return n;
     }
 

@@ -669,14 +669,24 @@ public static class DeterministicClaimAuditor
     /// </summary>
     private static string NormalizeAmount(string raw)
     {
-        var digits = Regex.Match(raw, @"([\d.\s]+,\d{2}|\d+[.,]\d{2}|\d+)");
-        if (!digits.Success)
+        var num = NormalizeAmountNumber(raw);
+        if (num.Length == 0)
             return "";
-        var num = digits.Groups[1].Value.Replace(" ", "").Replace(".", "").Replace(',', '.');
         var currency = Regex.Match(raw, @"EUR|USD|€|\$", RegexOptions.IgnoreCase).Value.ToUpperInvariant();
         if (currency == "€") currency = "EUR";
         if (currency == "$") currency = "USD";
         return string.IsNullOrEmpty(currency) ? num : $"{num}|{currency}";
+    }
+
+    /// <summary>
+    /// Takes the numeric run of an amount: a dot or space before a group of three digits is a
+    /// thousands separator and goes, a decimal comma becomes a point. "1.234,56", "1234,56" and
+    /// "1234.56" all give "1234.56", while "12.50" stays "12.50" and "1.250" gives "1250".
+    /// </summary>
+    internal static string NormalizeAmountNumber(string raw)
+    {
+        var digits = Regex.Match(raw, @"\d[\d.,\s]*\d|\d");
+        return digits.Success ? Regex.Replace(digits.Value, @"[.\s](?=\d{3}(?!\d))", "").Replace(',', '.') : "";
     }
 
     /// <summary>
@@ -716,7 +726,7 @@ public static class DeterministicClaimAuditor
     /// An amount always needs a currency code or sign, so bare numbers go to the number or measure
     /// checks instead.
     /// </summary>
-    private static readonly Regex AmountRegex = new(@"\b\d{1,3}(?:[.\s]\d{3})*(?:[,.]\d{2})?\s*(?:EUR|USD|€|\$)\b|\b\d+[,.]\d{2}\s*(?:EUR|USD|€)\b",
+    private static readonly Regex AmountRegex = new(@"\b\d{1,3}(?:[.\s]\d{3})*(?:[,.]\d{2})?\s*(?:EUR|USD|€|\$)(?!\w)|\b\d+[,.]\d{2}\s*(?:EUR|USD|€)(?!\w)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static readonly Regex NumberRegex = new(@"\b\d+(?:[.,]\d+)?\b", RegexOptions.Compiled);
     private static readonly Regex DateRegex = new(@"\b(?:\d{1,2}[./-]\d{1,2}[./-]\d{2,4}|\d{4}-\d{2}-\d{2})\b", RegexOptions.Compiled);

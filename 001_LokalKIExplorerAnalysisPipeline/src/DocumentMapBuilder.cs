@@ -166,14 +166,10 @@ public static class DocumentMapBuilder
     }
 
     /// <summary>
-    /// Strips everything except digits, comma, dot and minus, so "1.234,56 EUR" becomes "1.234,56";
-    /// separators are kept, so "1.234,56" and "1234,56" count as different amounts.
+    /// Normalises the number as the claim auditor does, so "1.234,56 EUR" and "1234,56 EUR" both
+    /// give "1234.56" and count as one amount.
     /// </summary>
-    private static string NormalizeNumber(string raw)
-    {
-        var cleaned = Regex.Replace(raw, @"[^\d,.\-]", "");
-        return cleaned.Replace(" ", "");
-    }
+    private static string NormalizeNumber(string raw) => DeterministicClaimAuditor.NormalizeAmountNumber(raw);
 
     private static string Truncate(string text, int max)
     {

@@ -31,7 +31,7 @@ public static class EscalationEvaluator
         if (evidence is not null && (evidence.WeakEvidence || evidence.Confidence < 0.45)) reasons.Add("weak_evidence");
         // Four or more supporting chunks on a non-simple question means the answer is spread out,
         // even when it is answerable.
-        if (evidence is not null && evidence.Answerable && evidence.SupportingChunkCount >= 4 && complexity.RuleComplexity != ComplexityLevel.Simple)
+        if (evidence is not null && evidence.Answerable && evidence.SupportingChunkCount >= 4 && complexity.RuleComplexity != RuleComplexity.Simple)
             reasons.Add("distributed_evidence");
         if (benchReasons is not null)
         {

@@ -37,12 +37,12 @@ public static class PipelinePlanner
         // for them.
         generativeCalls = Math.Min(config.MaxGenerativeCalls, generativeCalls);
 
-        // No model has run yet, so disagreement is unknown at planning time.
+        // No model has run yet, so there are no bench reasons at planning time.
         var escalation = EscalationEvaluator.Evaluate(
             config,
             request.Complexity,
             priorEvidence,
-            llmDisagreement: null);
+            benchReasons: null);
 
         var steps = new List<string> { "analyze_request", "retrieve", "answer" };
         if (config.EnableQueryDecomposition && request.SubQuestions.Count > 1)

@@ -1,14 +1,5 @@
 namespace LokalKIExplorer.AnalysisPipeline;
 
-public enum SourceUnitKind
-{
-    Heading,
-    Paragraph,
-    TableCell,
-    TableRow,
-    ListItem
-}
-
 /// <summary>
 /// CharStart orders sections; OcrConfidence is only considered when IsOcr is true, and a value of 0
 /// does not by itself mark the unit as uncertain.

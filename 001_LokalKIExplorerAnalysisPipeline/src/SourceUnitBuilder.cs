@@ -115,9 +115,9 @@ public static class SourceUnitBuilder
                 // headings.
                 tableId ??= "tbl-1";
                 tableRowCounter++;
-                // Empty cells are dropped, so cell positions shift and a column name can be paired
-                // with the wrong cell when a row has blank cells.
-                var cells = line.Trim('|').Split('|').Select(c => c.Trim()).Where(c => c.Length > 0).ToArray();
+                // Blank cells yield no unit but keep their column, so the cells after them stay
+                // paired with their own column name.
+                var cells = line.Trim('|').Split('|').Select(c => c.Trim()).ToArray();
                 var headerNames = spaltenHeader != null
                     ? spaltenHeader.Split(new[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries).Select(h => h.Trim()).ToArray()
                     : null;
@@ -126,6 +126,8 @@ public static class SourceUnitBuilder
                 units.Add(new SourceUnit($"su-tr-{tableRowCounter}", SourceUnitKind.TableRow, line, start, end, null, sectionId, tableId, tableRowCounter, null, spaltenHeader, ocrMarked, confidence, diagnostics));
                 for (var cellIndex = 0; cellIndex < cells.Length; cellIndex++)
                 {
+                    if (cells[cellIndex].Length == 0)
+                        continue;
                     var colName = headerNames != null && cellIndex < headerNames.Length
                         ? headerNames[cellIndex]
                         : null;
@@ -142,7 +144,7 @@ public static class SourceUnitBuilder
                 continue;
             }
 
-            var kind = ocrMarked ? SourceUnitKind.OcrParagraph : SourceUnitKind.Paragraph;
+            var kind = ocrMarked ? SourceUnitKind.OcrFragment : SourceUnitKind.Paragraph;
             units.Add(new SourceUnit($"su-p-{units.Count + 1}", kind, line, start, end, null, sectionId, null, null, null, null, ocrMarked, confidence, diagnostics));
         }
 
