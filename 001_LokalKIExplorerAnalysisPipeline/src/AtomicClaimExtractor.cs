@@ -34,7 +34,7 @@ public static class AtomicClaimExtractor
         RegexOptions.Compiled);
 
     private static readonly Regex MeasureRegex = new(
-        @"\b\d+(?:[.,]\d+)?\s*(?:mm|cm|m|km|kg|g|bar|°C|%|m²|m3)\b",
+        @"\b\d+(?:[.,]\d+)?\s*(?:mm|cm|m²|m|km|kg|g|bar|°C|%|m3)(?!\w)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     private static readonly Regex NegationRegex = new(
@@ -301,7 +301,7 @@ public static class AtomicClaimExtractor
             score += 0.4;
         if (claim.ClaimType == AtomicClaimType.Date && Regex.IsMatch(unit.Text, @"\b\d{1,2}[./-]\d{1,2}[./-]\d{2,4}\b|\b\d{4}-\d{2}-\d{2}\b"))
             score += 0.4;
-        if (claim.ClaimType == AtomicClaimType.Measure && Regex.IsMatch(unit.Text, @"\b\d+(?:[.,]\d+)?\s*(?:mm|cm|m|km|kg|g|bar|°C|%|m²|m3)\b", RegexOptions.IgnoreCase))
+        if (claim.ClaimType == AtomicClaimType.Measure && Regex.IsMatch(unit.Text, @"\b\d+(?:[.,]\d+)?\s*(?:mm|cm|m²|m|km|kg|g|bar|°C|%|m3)(?!\w)", RegexOptions.IgnoreCase))
             score += 0.4;
 
         // Word overlap between claim and unit

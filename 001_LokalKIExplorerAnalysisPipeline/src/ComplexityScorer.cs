@@ -181,6 +181,10 @@ public static class ComplexityScorer
         return n;
     }
 
+    /// <summary>
+    /// A keyword may end a compound and take a short ending ("vergleichen"), but may not run on
+    /// into another word, as "folgen" into "folgende".
+    /// </summary>
     private static bool ContainsAny(string hay, IEnumerable<string> needles) =>
-        needles.Any(n => hay.Contains(n, StringComparison.Ordinal));
+        needles.Any(n => Regex.IsMatch(hay, Regex.Escape(n) + @"(?:e|en|n|s|es)?(?!\w)"));
 }

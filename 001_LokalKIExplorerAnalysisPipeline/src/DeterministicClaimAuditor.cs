@@ -680,13 +680,17 @@ public static class DeterministicClaimAuditor
 
     /// <summary>
     /// Takes the numeric run of an amount: a dot or space before a group of three digits is a
-    /// thousands separator and goes, a decimal comma becomes a point. "1.234,56", "1234,56" and
-    /// "1234.56" all give "1234.56", while "12.50" stays "12.50" and "1.250" gives "1250".
+    /// thousands separator and goes, a decimal comma becomes a point, and trailing zeros of the
+    /// decimals go. "1.234,56", "1234,56" and "1234.56" all give "1234.56", "12.50" gives "12.5",
+    /// and "1.250" and "1.250,00" both give "1250".
     /// </summary>
     internal static string NormalizeAmountNumber(string raw)
     {
         var digits = Regex.Match(raw, @"\d[\d.,\s]*\d|\d");
-        return digits.Success ? Regex.Replace(digits.Value, @"[.\s](?=\d{3}(?!\d))", "").Replace(',', '.') : "";
+        if (!digits.Success)
+            return "";
+        var number = Regex.Replace(digits.Value, @"[.\s](?=\d{3}(?!\d))", "").Replace(',', '.');
+        return number.Contains('.') ? number.TrimEnd('0').TrimEnd('.') : number;
     }
 
     /// <summary>
@@ -717,7 +721,7 @@ public static class DeterministicClaimAuditor
         return v.ToLowerInvariant();
     }
 
-    private static string NormalizeNumber(string raw) => raw.Replace(" ", "").Replace(".", "").Replace(',', '.');
+    private static string NormalizeNumber(string raw) => NormalizeAmountNumber(raw);
 
     private static bool IsWeak(string token) =>
         token.ToLowerInvariant() is "dass" or "diese" or "dieser" or "wurde" or "werden" or "nicht" or "auch" or "oder" or "sowie" or "durch" or "nach" or "laut" or "beträgt" or "dokument" or "angabe" or "gesamte" or "gesamt" or "zahlt" or "hat" or "liegt" or "bestätigt" or "lieferung" or "wirkt" or "stimmig" or "vollständig" or "zusammenfassung";
@@ -730,7 +734,7 @@ public static class DeterministicClaimAuditor
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static readonly Regex NumberRegex = new(@"\b\d+(?:[.,]\d+)?\b", RegexOptions.Compiled);
     private static readonly Regex DateRegex = new(@"\b(?:\d{1,2}[./-]\d{1,2}[./-]\d{2,4}|\d{4}-\d{2}-\d{2})\b", RegexOptions.Compiled);
-    private static readonly Regex MeasureRegex = new(@"\b(\d+(?:[.,]\d+)?)\s*(mm|cm|m|km|kg|g|bar|°C|%|m²|m3)\b",
+    private static readonly Regex MeasureRegex = new(@"\b(\d+(?:[.,]\d+)?)\s*(mm|cm|m²|m|km|kg|g|bar|°C|%|m3)(?!\w)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static readonly Regex NegationInEvidenceRegex = new(@"\b(nicht|kein|keine|keinen|ohne|niemals)\b",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);

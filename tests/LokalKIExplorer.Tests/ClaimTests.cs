@@ -58,6 +58,7 @@ public class ClaimTests
         var decision = Audit("Die Firma Müller zahlt 1.234,56 EUR.", "Firma Müller: Betrag 1234.56 EUR");
 
         Assert.Equal((EvidenceVerdict.Supported, "amount_supported"), (decision.Verdict, decision.Reason));
+        Assert.Equal("amount_supported", Audit("Die Firma Müller zahlt 1.250 EUR.", "Firma Müller: Betrag 1.250,00 EUR").Reason);
     }
 
     [Fact]
@@ -74,6 +75,7 @@ public class ClaimTests
     {
         Assert.Equal("date_supported", Audit("Die Lieferung erfolgte am 5.3.24.", "Lieferung: 2024-03-05").Reason);
         Assert.Equal("measure_contradicted", Audit("Das Rohr wiegt 12 kg.", "Rohr: Gewicht 15 kg").Reason);
+        Assert.Equal("measure_supported", Audit("Das Rohr ist 2.5 m lang.", "Rohr: Länge 2,5 m").Reason);
         Assert.Equal("negation_supported", Audit("Die Lieferung enthält keine Montage.", "Montage ist nicht enthalten.").Reason);
         Assert.Equal("negation_contradicted_by_positive_evidence", Audit("Die Lieferung enthält keine Montage.", "Die Lieferung enthält die Montage.").Reason);
     }

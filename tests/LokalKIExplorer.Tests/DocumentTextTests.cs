@@ -86,7 +86,7 @@ public class DocumentTextTests
         Assert.Contains("Material=Stahl", map.Sections[0].AtomicFacts);
         Assert.Equal(["1.234,56 EUR", "99,00 EUR", "RE-2024"], map.Entities);
         Assert.Equal(["Position,Material,Menge (1 Zeilen; units=4)"], map.TableOverviews);
-        Assert.Equal(["amount_conflict:1234.56|99.00"], map.Conflicts);
+        Assert.Equal(["amount_conflict:1234.56|99"], map.Conflicts);
         Assert.Equal(["ocr_uncertain:su-p-9"], map.Uncertainties);
         Assert.Equal(["empty_document_map"], DocumentMapBuilder.BuildFromUnits([]).Diagnostics);
     }
@@ -95,6 +95,6 @@ public class DocumentTextTests
     public void DocumentMap_TreatsOneAmountWrittenTwoWaysAsOne()
     {
         Assert.Empty(DocumentMapBuilder.Build("Summe 1.234,56 EUR\nGesamt 1234,56 EUR").Conflicts);
-        Assert.Equal(["amount_conflict:1234.56|1234.50"], DocumentMapBuilder.Build("Summe 1.234,56 EUR\nGesamt 1234,50 EUR").Conflicts);
+        Assert.Equal(["amount_conflict:1234.56|1234.5"], DocumentMapBuilder.Build("Summe 1.234,56 EUR\nGesamt 1234,50 EUR").Conflicts);
     }
 }

@@ -32,6 +32,7 @@ public class PlanningTests
         Assert.Equal(["multiple_sub_questions", "comparison_or_evaluation", "cause_effect", "contradiction_check"], complex.DetectedSignals);
         Assert.Equal(2, complex.QuestionMarkCount);
         Assert.Equal(RuleComplexity.Simple, ComplexityScorer.Analyze("Wie hoch ist die Summe?").RuleComplexity);
+        Assert.Empty(ComplexityScorer.Analyze("Welche der folgenden Positionen sind unterschiedlich?").DetectedSignals);
     }
 
     [Fact]
