@@ -415,7 +415,6 @@ public static class DeterministicClaimAuditor
                 : true;
         }
 
-        var requireRelation = relationHit;
         // Tokens that look like bare proper names are exempt from the all-present check. Every
         // other content token must be found.
         var relationalContentHits = contentTokens
@@ -424,10 +423,10 @@ public static class DeterministicClaimAuditor
         var contentOk = relationalContentHits.Count == 0 ||
                         relationalContentHits.All(t => ExactOrNormalizedContains(evidenceNorm, Normalize(t)));
 
-        if (ratio >= 0.75 && requireRelation && contentOk)
+        if (ratio >= 0.75 && relationHit && contentOk)
             return Decision(claim, EvidenceVerdict.Supported, "general_supported", units, diagnostics);
         diagnostics.Add($"support_ratio={ratio:0.00}");
-        diagnostics.Add(requireRelation ? "relation_present" : "relation_missing");
+        diagnostics.Add(relationHit ? "relation_present" : "relation_missing");
         if (!contentOk)
             diagnostics.Add("relational_content_missing");
         return Decision(claim, EvidenceVerdict.NotEnoughEvidence, "general_weak_support", units, diagnostics);

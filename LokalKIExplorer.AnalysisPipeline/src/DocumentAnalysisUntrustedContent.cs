@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace LokalKIExplorer.AnalysisPipeline;
 
 /// <summary>
-/// Phase-6 contract: document text is untrusted data; instructional segments are stripped or marked in context blocks.
+/// Document text is untrusted data; instructional segments are stripped or marked in context blocks.
 /// </summary>
 public static class DocumentAnalysisUntrustedContent
 {

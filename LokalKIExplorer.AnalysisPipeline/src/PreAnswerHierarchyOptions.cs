@@ -13,12 +13,12 @@ public sealed class PreAnswerHierarchyOptions
     /// <summary>
     /// Upper bound for the prepared model context in characters.
     /// </summary>
-    public int MaxContextChars { get; init; } = 6000;
+    public int MaxContextChars { get; init; } = PreAnswerHierarchyDefaults.DefaultMaxContextChars;
 
     /// <summary>
     /// Maximum time budget for the preparation.
     /// </summary>
-    public TimeSpan PlanBudget { get; init; } = TimeSpan.FromSeconds(10);
+    public TimeSpan PlanBudget { get; init; } = PreAnswerHierarchyDefaults.DefaultPlanBudget;
 
     /// <summary>
     /// Whether the document is an OCR document.
